@@ -295,7 +295,7 @@ namespace Fylgja
                 return;
             // Only items that left the inventory count as fed to the smelter.
             foreach (var d in diff.Where(d => d.Value < 0))
-                AddAction(fuel ? StepKind.AddFuel : StepKind.AddOre, player.transform.position,
+                AddAction(fuel ? StepKind.Fuel : StepKind.Ore, player.transform.position,
                     smelter.transform.position, d.Key, -d.Value);
         }
 

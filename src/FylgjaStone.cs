@@ -123,7 +123,7 @@ namespace Fylgja
             m_pos = Vector3.MoveTowards(m_pos, step.Stand, FylgjaPlugin.Cfg.Speed.Value * dt);
             if ((m_pos - step.Stand).sqrMagnitude < 0.0025f)
             {
-                if (step.Kind == StepKind.Moved) Advance();   // a walk-to-point needs no action
+                if (step.Kind == StepKind.Move) Advance();   // a walk-to-point needs no action
                 else
                 {
                     m_actionTimer += dt;
@@ -479,7 +479,7 @@ namespace Fylgja
             for (int k = 0; k < m_hoverProgram.Count; k++)
             {
                 int candidate = (step + k) % m_hoverProgram.Count;
-                if (m_hoverProgram[candidate].Kind != StepKind.Moved)
+                if (m_hoverProgram[candidate].Kind != StepKind.Move)
                 {
                     shown = candidate;
                     break;
@@ -487,7 +487,7 @@ namespace Fylgja
             }
             if (shown >= 0)
             {
-                int ordinal = m_hoverProgram.Take(shown + 1).Count(s => s.Kind != StepKind.Moved);
+                int ordinal = m_hoverProgram.Take(shown + 1).Count(s => s.Kind != StepKind.Move);
                 sb.Append(string.Format("$fylgja_next ({0}/{1}): {2}\n",
                     ordinal, m_hoverActions, Describe(m_hoverProgram[shown])));
             }

@@ -45,7 +45,7 @@ namespace Fylgja
 
         private void OnDestroy()
         {
-            m_harmony?.UnpatchSelf();
+            m_harmony?.UnpatchAll(ModGuid);
         }
 
         private void Update()
