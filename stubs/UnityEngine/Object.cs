@@ -275,12 +275,10 @@ namespace UnityEngine
                 go.transform.SetParent(null);
                 return;
             }
-            var component = obj as Component;
+            var mb = obj as MonoBehaviour;
+            if ((object)mb != null && mb.m_awoken) Send(mb, "OnDestroy");
             obj.m_destroyed = true;
-            if (component == null) return;
-            var mb = component as MonoBehaviour;
-            if (mb != null && mb.m_awoken) Send(mb, "OnDestroy");
-            component.gameObject.m_components.Remove(component);
+            (obj as Component)?.gameObject.m_components.Remove((Component)obj);
         }
 
         internal static T Clone<T>(T original, Transform parent, bool worldSpace, Tuple<Vector3, Quaternion> pose) where T : Object
