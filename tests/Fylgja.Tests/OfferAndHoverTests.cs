@@ -11,10 +11,11 @@ namespace Fylgja.Tests
         {
             Area a = World.Fresh();
             World.BuildStone(a);
-            string said = World.Run("give Honey 5", "look " + a.Stone, "useitem Honey", "look " + a.Stone);
+            string said = World.Run("give Honey 5", "look " + a.Stone, "useitem Honey", "look " + a.Stone, "interact");
             Assert.Contains("[message] The offering is accepted", said);
             Assert.Contains("Offering: 0:10", said);
             Assert.Equal(4, World.Count("Honey"));
+            Assert.Contains("[message] Show the fylgja a route first", said);
         }
 
         [Fact]

@@ -132,6 +132,8 @@ namespace Fylgja.Tests
         {
             Area a = World.Fresh();
             World.ChestRoute(a, 100, 5);
+            Assert.Contains("[message] The fylgja needs an offering of honey", World.Run("interact"));
+            Assert.False(World.Zdo(a.Stone).GetBool("fylgja_running"));
             World.Offer(a, 1);
             string after = World.Run("interact", "wait 12", "look " + a.Stone);
             Assert.Contains("The fylgja rests\nTasks: 2\nOffering: 0:00", after);
