@@ -56,11 +56,6 @@ namespace UnityEngine
                 .SelectMany(go => new Object[] { go }.Concat(go.Components())).OfType<T>().ToArray();
         }
 
-        public static T Instantiate<T>(T original) where T : Object
-        {
-            return Scene.Clone(original, null, false, null);
-        }
-
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             return Scene.Clone(original, null, false, Tuple.Create(position, rotation));
@@ -80,8 +75,6 @@ namespace UnityEngine
         private readonly Transform m_transform;
         private bool m_active = true;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -90,7 +83,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get { return m_transform; } }
-        public GameObject gameObject { get { return this; } }
         public int layer { get; set; }
         public bool activeSelf { get { return m_active; } }
 
@@ -126,8 +118,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() { return Components().OfType<T>().FirstOrDefault(); }
-
-        public Component GetComponent(Type type) { return Components().FirstOrDefault(type.IsInstanceOfType); }
 
         public Component GetComponent(string type) { return Components().FirstOrDefault(c => c.GetType().Name == type); }
 
@@ -165,7 +155,6 @@ namespace UnityEngine
         public override string name { get { return m_gameObject.name; } set { m_gameObject.name = value; } }
 
         public T GetComponent<T>() { return gameObject.GetComponent<T>(); }
-        public Component GetComponent(string type) { return gameObject.GetComponent(type); }
         public T GetComponentInParent<T>() { return gameObject.GetComponentInParent<T>(); }
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)

@@ -61,7 +61,6 @@ namespace UnityEngine
         }
 
         public void SetPositions(Vector3[] positions) { positions.CopyTo(m_positions, 0); }
-        public Vector3 GetPosition(int index) { return m_positions[index]; }
     }
 }
 

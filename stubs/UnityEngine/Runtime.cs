@@ -11,13 +11,11 @@ namespace UnityEngine
     {
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
-        public static int frameCount { get; private set; }
 
         internal static void Advance(float dt)
         {
             deltaTime = dt;
             time += dt;
-            frameCount++;
         }
     }
 

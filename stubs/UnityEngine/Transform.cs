@@ -17,7 +17,6 @@ namespace UnityEngine
         internal Transform(GameObject go) { m_gameObject = go; }
 
         public Transform parent { get { return m_parent; } }
-        public int childCount { get { return m_children.Count; } }
         public Transform GetChild(int index) { return m_children[index]; }
         internal List<Transform> Children() { return new List<Transform>(m_children); }
         public IEnumerator GetEnumerator() { return Children().GetEnumerator(); }

@@ -15,7 +15,7 @@ public class Character : MonoBehaviour
 
 public class Humanoid : Character
 {
-    protected Inventory m_inventory = new Inventory("Inventory", 8, 4);
+    protected Inventory m_inventory = new Inventory(8, 4);
 
     public Inventory GetInventory() { return m_inventory; }
 

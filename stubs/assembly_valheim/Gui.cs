@@ -26,7 +26,6 @@ public class Localization
     public static Localization instance { get; } = new Localization();
 
     public void SetLanguage(string language) { m_language = language; }
-    public string GetSelectedLanguage() { return m_language; }
 
     public void AddWord(string language, string key, string text)
     {

@@ -50,13 +50,7 @@ public class Inventory
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     private readonly int m_slots;
 
-    public Inventory(string name, int w, int h)
-    {
-        m_name = name;
-        m_slots = w * h;
-    }
-
-    public string m_name;
+    public Inventory(int w, int h) { m_slots = w * h; }
 
     public List<ItemDrop.ItemData> GetAllItems() { return m_inventory; }
 

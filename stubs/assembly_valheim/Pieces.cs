@@ -43,7 +43,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        m_inventory = new Inventory(m_name, m_width, m_height);
+        m_inventory = new Inventory(m_width, m_height);
     }
 
     public Inventory GetInventory() { return m_inventory; }
