@@ -190,7 +190,7 @@ namespace UnityEngine
         public static void Step(float deltaTime)
         {
             Time.Advance(deltaTime);
-            foreach (MonoBehaviour mb in s_objects.ToList().Where(go => go && go.activeInHierarchy)
+            foreach (MonoBehaviour mb in s_objects.Where(go => go && go.activeInHierarchy)
                          .SelectMany(go => go.Components().OfType<MonoBehaviour>()).ToList())
             {
                 if (!mb || !mb.isActiveAndEnabled || !mb.m_awoken) continue;
