@@ -244,12 +244,14 @@ namespace Fylgja
         }
         private static System.Reflection.MethodBase TargetMethod() => Target;
 
-        private static void Prefix(Humanoid __instance, out InteractionRecordState __state)
+        private static void Prefix(Humanoid __instance, ItemDrop.ItemData __1, out InteractionRecordState __state)
         {
             __state = null;
             Player player = __instance as Player;
-            // The cast can fail for non-player humanoids, which then record nothing.
-            if (!Recorder.Recording || !player || player != Player.m_localPlayer) return;
+            // The cast can fail for non-player humanoids, which then record nothing; nor does a
+            // consumable, which the player eats when the hovered object refuses it.
+            if (!Recorder.Recording || !player || player != Player.m_localPlayer ||
+                __1?.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable) return;
             GameObject hover = player.GetHoverObject();
             if (!hover) return;
             __state = new InteractionRecordState { Hover = hover, Before = Items.Count(player.GetInventory()) };

@@ -64,6 +64,7 @@ namespace ValheimHost
                 ItemDrop drop = Prefab(f[0], "item", typeof(ZNetView), typeof(Rigidbody), typeof(ItemDrop)).GetComponent<ItemDrop>();
                 drop.m_itemData.m_shared.m_name = "$item_" + f[0].ToLowerInvariant();
                 drop.m_itemData.m_shared.m_maxStackSize = int.Parse(f[1]);
+                if (f[0] == "Honey" || f[0] == "Carrot") drop.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
                 Localization.instance.AddWord("English", "item_" + f[0].ToLowerInvariant(), f.Length > 2 ? f[2] : f[0]);
                 ObjectDB.instance.m_items.Add(drop.gameObject);
             }

@@ -35,13 +35,16 @@ public class Humanoid : Character
         return true;
     }
 
-    /// <summary>Uses an item on the aimed object, which decides what it takes.</summary>
+    /// <summary>Uses an item on the aimed object, which decides what it takes; a consumable it refuses is eaten.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
     {
         GameObject hover = GetHoverObject();
         Interactable target = hover ? hover.GetComponentInParent<Interactable>() : null;
-        if (target == null || !target.UseItem(this, item))
+        if (target != null && target.UseItem(this, item)) return;
+        if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable)
+            inventory.RemoveItem(item.m_shared.m_name, 1);
+        else
             Message(MessageHud.MessageType.Center, "$msg_cantuseon");
     }
 }

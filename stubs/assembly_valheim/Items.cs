@@ -17,6 +17,8 @@ public class ItemDrop : MonoBehaviour
         [NonSerialized] public GameObject m_dropPrefab;
 
         public ItemData Clone() { return (ItemData)MemberwiseClone(); }
+
+        public enum ItemType { None, Consumable }
     }
 
     [Serializable]
@@ -24,6 +26,7 @@ public class ItemDrop : MonoBehaviour
     {
         public string m_name = "";
         public int m_maxStackSize = 1;
+        public ItemData.ItemType m_itemType;
     }
 
     private void Awake()

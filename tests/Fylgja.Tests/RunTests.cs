@@ -59,8 +59,8 @@ namespace Fylgja.Tests
             Area a = World.Fresh();
             World.BuildStone(a);
             string recorded = World.Run("spawn piece_chest_wood " + a.At(3) + " " + a.Src, "spawn smelter " + a.At(-3) + " smelter" + a.X,
-                "give CopperOre 6", "look " + a.Src, "open", "store CopperOre 6", "close", "look " + a.Stone, "interact alt",
-                "look " + a.Src, "open", "take CopperOre 2", "close", "look smelter" + a.X, "useitem CopperOre", "useitem CopperOre",
+                "give CopperOre 6", "give Carrot 1", "look " + a.Src, "open", "store CopperOre 6", "close", "look " + a.Stone, "interact alt",
+                "look " + a.Src, "open", "take CopperOre 2", "close", "look smelter" + a.X, "useitem Carrot", "useitem CopperOre", "useitem CopperOre",
                 "interact", "look " + a.Stone, "interact");
             Assert.Contains("[message] Added Copper ore", recorded);
             Assert.Equal(new[] { "Take CopperOre 2", "Use CopperOre@Smelter 2", "Interact Smelter 1" },
