@@ -80,6 +80,13 @@ namespace Fylgja
             if (_root != null)
             {
                 Object.Destroy(_root);
+                // the generated textures and the materials live outside the object tree
+                Object.Destroy(_threadMat.mainTexture);
+                Object.Destroy(_starMat.mainTexture);
+                foreach (Material mat in new[] { _threadMat, _starMat, _starGhostMat, _iconMat, _iconGhostMat, _starBoostMat, _iconBoostMat })
+                {
+                    Object.Destroy(mat);
+                }
             }
             _root = null;
         }

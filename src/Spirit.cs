@@ -49,7 +49,13 @@ namespace Fylgja
         public void Destroy()
         {
             if (_root != null)
+            {
                 Object.Destroy(_root);
+                // the orb texture and the materials live outside the object tree
+                Object.Destroy(_headMat.mainTexture);
+                Object.Destroy(_headMat);
+                Object.Destroy(_emberMat);
+            }
             _root = null;
         }
 
