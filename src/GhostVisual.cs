@@ -56,7 +56,7 @@ namespace Fylgja
             if (!s_template)
             {
                 Collider collider = instance.GetComponent<Collider>();
-                if ((bool)collider)
+                if (collider)
                 {
                     Object.Destroy(collider);
                 }

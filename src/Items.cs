@@ -160,7 +160,7 @@ namespace Fylgja
                 Vector3 position = origin + Vector3.up * 0.5f + UnityEngine.Random.insideUnitSphere * 0.4f;
                 var instance = Object.Instantiate(drop.gameObject, position, Quaternion.identity);
                 ItemDrop component = instance.GetComponent<ItemDrop>();
-                if ((bool)component)
+                if (component)
                 {
                     component.SetStack(portion);
                 }

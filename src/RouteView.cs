@@ -77,7 +77,7 @@ namespace Fylgja
         internal void Destroy()
         {
             // Destroying the root also destroys the line and all markers parented under it.
-            if ((bool)m_root)
+            if (m_root)
             {
                 Object.Destroy(m_root);
             }
@@ -120,7 +120,7 @@ namespace Fylgja
             // leave the previous set in the scene.
             foreach (GameObject marker in m_markers)
             {
-                if ((bool)marker)
+                if (marker)
                 {
                     Object.Destroy(marker);
                 }
@@ -143,7 +143,7 @@ namespace Fylgja
                 // the companion or raycasts.
                 GameObject marker = GameObject.CreatePrimitive(PrimitiveType.Sphere);
                 Collider coll = marker.GetComponent<Collider>();
-                if ((bool)coll)
+                if (coll)
                 {
                     Object.Destroy(coll);
                 }
@@ -155,7 +155,7 @@ namespace Fylgja
                 marker.transform.position = step.Target + Vector3.up * 0.4f;
                 marker.transform.localScale = Vector3.one * 0.25f;
                 Renderer renderer = marker.GetComponent<Renderer>();
-                if ((bool)renderer)
+                if (renderer)
                 {
                     renderer.sharedMaterial = MarkerMaterial(step.Kind, material);
                     renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
@@ -181,7 +181,7 @@ namespace Fylgja
             foreach (string name in candidates)
             {
                 Shader shader = Shader.Find(name);
-                if ((bool)shader)
+                if (shader)
                 {
                     s_material = new Material(shader);
                     return s_material;
@@ -196,7 +196,7 @@ namespace Fylgja
         {
             // The cached entry is checked for life too, since a destroyed material still sits in
             // the dictionary.
-            if (s_markerMaterials.TryGetValue(kind, out Material cached) && (bool)cached)
+            if (s_markerMaterials.TryGetValue(kind, out Material cached) && cached)
             {
                 return cached;
             }

@@ -14,7 +14,7 @@ namespace Fylgja
             var names = new HashSet<string>(typeNames);
             foreach (MonoBehaviour component in go.GetComponentsInChildren<MonoBehaviour>(true))
             {
-                if ((bool)component && names.Contains(component.GetType().Name))
+                if (component && names.Contains(component.GetType().Name))
                 {
                     // DestroyImmediate so the scripts are gone before the copy is used or
                     // instantiated in the same frame.
