@@ -119,8 +119,8 @@ namespace Fylgja
             // and an invalid view counts as not ripe.
             object ripe = Refl.Call(pickable, "CanBePicked");
             if (ripe is bool b) return b;
-            ZNetView zdo = pickable.GetComponent<ZNetView>();
-            return zdo && zdo.IsValid() && !zdo.GetZDO().GetBool("picked");
+            ZNetView view = pickable.GetComponent<ZNetView>();
+            return view && view.IsValid() && !view.GetZDO().GetBool("picked");
         }
 
         private static void Collect(Step step, Dictionary<string, int> carry)
@@ -133,8 +133,8 @@ namespace Fylgja
             {
                 string name = Items.PrefabName(drop);
                 if (name == null || !job.Yield.Contains(name)) continue;
-                ZNetView zdo = drop.GetComponent<ZNetView>();
-                if (!zdo || !zdo.IsValid()) continue;
+                ZNetView view = drop.GetComponent<ZNetView>();
+                if (!view || !view.IsValid()) continue;
                 int amount = drop.m_itemData.m_stack;
                 // Over capacity the drop is skipped, not the loop, so smaller stacks later in the
                 // list can still fit.
@@ -146,7 +146,7 @@ namespace Fylgja
                 }
                 // Ownership is claimed before the destroy so the scene is allowed to remove the
                 // networked drop.
-                if (!zdo.IsOwner()) zdo.ClaimOwnership();
+                if (!view.IsOwner()) view.ClaimOwnership();
                 carry[name] = (carry.TryGetValue(name, out int n) ? n : 0) + amount;
                 ZNetScene.instance.Destroy(drop.gameObject);
                 FylgjaActions.DidWork = true;
@@ -158,7 +158,7 @@ namespace Fylgja
             if (!FylgjaPlugin.Cfg.Replant.Value) return;
             if (!s_jobs.TryGetValue(step, out Job job)) return;
             LoadSeedlings();
-            bool short_on_seeds = false;
+            bool shortOnSeeds = false;
             foreach (Spot spot in job.Spots)
             {
                 // Crops with no known plant, or whose spot already has something on it, are
@@ -168,7 +168,7 @@ namespace Fylgja
                 // only when the whole cost is carried
                 if (!seedling.Cost.All(c => (carry.TryGetValue(c.Key, out int n) ? n : 0) >= c.Value))
                 {
-                    short_on_seeds = true;
+                    shortOnSeeds = true;
                     continue;
                 }
                 foreach (var need in seedling.Cost)
@@ -186,7 +186,7 @@ namespace Fylgja
                     Refl.Call(piece, "SetCreator", Game.instance.GetPlayerProfile().GetPlayerID());
                 FylgjaActions.DidWork = true;
             }
-            if (short_on_seeds)
+            if (shortOnSeeds)
             {
                 // the step is done either way, the action reports why it is not whole
                 FylgjaActions.Problem = "$fylgja_p_noseeds";
