@@ -368,12 +368,12 @@ namespace Fylgja
                 return;
             // Only the very last step is merged, so walking between pickups starts a new gather
             // step.
-            var mine = s_steps[s_steps.Count - 1];
-            if (mine.Kind == StepKind.Gather
-                && Vector3.Distance(mine.Target, itemPos) < FylgjaPlugin.Cfg.GatherRadius.Value)
+            var lastStep = s_steps[s_steps.Count - 1];
+            if (lastStep.Kind == StepKind.Gather
+                && Vector3.Distance(lastStep.Target, itemPos) < FylgjaPlugin.Cfg.GatherRadius.Value)
             {
-                if (!mine.Prefab.Split(';').Contains(prefab))
-                    mine.Prefab += ";" + prefab;
+                if (!lastStep.Prefab.Split(';').Contains(prefab))
+                    lastStep.Prefab += ";" + prefab;
                 return;
             }
             AddAction(StepKind.Gather, player.transform.position, itemPos, prefab, 0);
