@@ -88,7 +88,7 @@ namespace Fylgja
             // a destroyed object.
             if (glow != null && glow)
             {
-                glow.name = "FylgjaGlow";
+                glow.name = FylgjaStone.GlowName;
                 // Left in the prefab but turned off, so it can be found by its new name later.
                 glow.SetActive(false);
             }
