@@ -58,7 +58,7 @@ namespace Fylgja
             Inventory inventory = container.GetInventory();
             if (inventory == null) return Fail("$fylgja_p_notfound");
             string name = Items.SharedName(step.Prefab);
-            int space = FylgjaPlugin.Cfg.CarryCapacity.Value - FylgjaActions.Total(carry);
+            int space = FylgjaPlugin.Cfg.CarryCapacity.Value - Total(carry);
             if (space <= 0) Problem = "$fylgja_p_carryfull";
             int available = inventory.CountItems(name, -1, true);
             int amount = Mathf.Min(step.Remaining(progress), Mathf.Min(available, space));
