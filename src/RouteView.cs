@@ -6,7 +6,7 @@ using UnityEngine;
 namespace Fylgja
 {
     /// <summary>
-    /// World-space display of the pending walk plan: a thin line through the stand positions and a coloured
+    /// World-space display of a route: a thin line through the stand positions and a coloured
     /// marker at the target of every step that is not a plain move.
     /// </summary>
     internal sealed class RouteView
@@ -37,7 +37,7 @@ namespace Fylgja
         private LineRenderer m_line;
         private string m_builtFor;
 
-        /// <summary>Shows the steps of the current pending call, rebuilding only when the plan changes.</summary>
+        /// <summary>Shows the steps of a route, rebuilding only when the key changes.</summary>
         internal void Show(List<Step> steps, string key)
         {
             // A line needs at least two points, so a one-step or empty plan hides the view instead
